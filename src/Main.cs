@@ -1,6 +1,8 @@
 using System;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(BloodCleaner.Main), "BloodCleaner", "1.0.0")]
+
 namespace BloodCleaner
 {
     public class Main : MelonMod
