@@ -8,16 +8,9 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version)
-        {
-            SystemType = type;
-            Name = name;
-            Version = version;
-        }
+        public MelonInfoAttribute(Type type, string name, string version) => SystemType = type;
 
         public Type SystemType { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class MelonMod
