@@ -49,11 +49,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; } = null!;
         public Transform transform => gameObject.transform;
 
-        public override string name
-        {
-            get => gameObject.name;
-            set => gameObject.name = value;
-        }
+        public override string name => gameObject.name;
 
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component =>
             new Il2CppArrayBase<T>(GameObject.Loaded.Where(child => child.transform.IsUnder(transform))
