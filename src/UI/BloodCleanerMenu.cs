@@ -14,8 +14,7 @@ namespace BloodCleaner
 
         public static void Build()
         {
-            var root = Page.Root;
-            var page = root.CreatePage("Blood Cleaner", C_RED, 0, true);
+            var page = Page.Root.CreatePage("Blood Cleaner", C_RED, 0, true);
 
             page.CreateFunction("Clear blood + impact decals", C_RED, () => DecalCleaner.Begin(includeAllDecals: true));
             page.CreateFunction("Clear named blood only", C_ORANGE, () => DecalCleaner.Begin(includeAllDecals: false));
